@@ -42,6 +42,13 @@ internal static class Host
         return output;
     }
 
+    /// <summary>Writes the plug-in's .cfg before a start: "[Section]" and "Key = value" lines.</summary>
+    internal static void Settings(string folder, params string[] lines)
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllLines(Path.Combine(folder, "BepInEx", "config", "BralaDex.ProgressivePowers.cfg"), lines);
+    }
+
     internal static string Config(string folder, params string[] path) =>
         File.ReadAllText(Path.Combine(folder, "BepInEx", "config", Path.Combine(path)));
 }

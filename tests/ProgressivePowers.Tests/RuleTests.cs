@@ -1,0 +1,110 @@
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Xunit;
+
+namespace ProgressivePowers.Tests;
+
+/// <summary>The plug-in loaded in this process, as the host loads it, in a folder of its own.</summary>
+public sealed class InProcessGame
+{
+    public InProcessGame()
+    {
+        Paths.GameRootPath = Host.NewFolder();
+        Chainloader.LoadPlugins(Assembly.Load("ProgressivePowers"));
+        new GameSession(new[] { "--name", "Rules" }).Start();
+        ValConfig.ConfigApplyDelay.Value = 0f;
+    }
+
+    internal Player Player => Player.m_localPlayer;
+
+    /// <summary>A character with no kills, attunements or power.</summary>
+    internal Player Fresh()
+    {
+        Player.m_customData.Clear();
+        Player.SetGuardianPower("");
+        KillTracker.Bind(Player);
+        return Player;
+    }
+}
+
+/// <summary>The rules the jobs rest on: level walk, cumulative requirements, attunements, kill records.</summary>
+public class RuleTests : IClassFixture<InProcessGame>
+{
+    private readonly InProcessGame game;
+
+    public RuleTests(InProcessGame game)
+    {
+        this.game = game;
+    }
+
+    private static BossPower Power(string name) => PowerDefinitions.ByYamlName(name);
+
+    [Fact]
+    public void RequirementsTakeTheHighestCountAndMissingLevelsAreFreeOnceTheLowerAreMet()
+    {
+        Player player = game.Fresh();
+        ValConfig.LevelRequirementsYaml.Value =
+            "Eikthyr:\n  1: { Eikthyr: 1 }\n  3: { Eikthyr: 2, TheElder: 1 }\n  4: { Eikthyr: 1 }\n";
+
+        var needed = LevelRequirements.CumulativeRequirement(Power("Eikthyr"), 4);
+        Assert.Equal(2, needed["Eikthyr"]);
+        Assert.Equal(1, needed["TheElder"]);
+
+        Assert.Equal(0, LevelRequirements.GetLevel(Power("Eikthyr")));
+        KillTracker.RecordKill(player, Power("Eikthyr"), 2);
+        Assert.Equal(2, LevelRequirements.GetLevel(Power("Eikthyr")));
+        KillTracker.RecordKill(player, Power("TheElder"));
+        Assert.Equal(7, LevelRequirements.GetLevel(Power("Eikthyr")));
+
+        ValConfig.LevelRequirementsYaml.Value = "Eikthyr: [ broken";
+        Assert.Equal(7, LevelRequirements.GetLevel(Power("Eikthyr")));
+        ValConfig.LevelRequirementsYaml.Value = "";
+        Assert.Equal(new[] { "Bonemass" }, LevelRequirements.Outstanding(Power("Eikthyr"), 3).Keys);
+    }
+
+    [Fact]
+    public void AttunementsKeepTheNewestMaxAndReleaseHandsTheSlotBack()
+    {
+        Player player = game.Fresh();
+        ValConfig.MaxAttunedPowers.Value = 3;
+        try
+        {
+            foreach (string power in new[] { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder" }) player.SetGuardianPower(power);
+            Assert.Equal(new[] { "TheElder", "Bonemass", "Moder" }, Attunements.Active(player).ConvertAll(p => p.YamlName));
+            Assert.Equal("TheElder", Attunements.Displaced(player).YamlName);
+
+            Attunements.Release(player, Power("Moder"));
+            Assert.Equal("GP_Bonemass", player.GetGuardianPowerName());
+
+            // A lowered limit sets the oldest aside without dropping it, until the next change.
+            ValConfig.MaxAttunedPowers.Value = 1;
+            Assert.False(Attunements.IsAttuned(player, Power("TheElder")));
+            ValConfig.MaxAttunedPowers.Value = 3;
+            Assert.True(Attunements.IsAttuned(player, Power("TheElder")));
+            Assert.Null(Attunements.Displaced(player));
+        }
+        finally
+        {
+            ValConfig.MaxAttunedPowers.Value = 1;
+        }
+    }
+
+    [Fact]
+    public void KillRecordsDropBadEntriesAndAnUnreadableRecordIsNotReseeded()
+    {
+        Player player = game.Fresh();
+        player.m_customData[KillTracker.CustomDataKey] = "Eikthyr:3,Bogus:2,TheElder:-1,Moder:x,Fader:2:1,Queen:4,Queen:5";
+        KillTracker.Bind(player);
+        Assert.Equal(3, KillTracker.Get("Eikthyr"));
+        Assert.Equal(0, KillTracker.Get("TheElder"));
+        Assert.Equal(0, KillTracker.Get("Moder"));
+        Assert.Equal(0, KillTracker.Get("Fader"));
+        Assert.Equal(5, KillTracker.Get("Queen"));
+
+        player.AddUniqueKey("defeated_bonemass");
+        player.m_customData[KillTracker.CustomDataKey] = "junk";
+        KillTracker.Bind(player);
+        Assert.Equal(0, KillTracker.Get("Bonemass"));
+    }
+}
