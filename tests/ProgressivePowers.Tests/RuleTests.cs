@@ -5,7 +5,12 @@ using Xunit;
 
 namespace ProgressivePowers.Tests;
 
-/// <summary>The plug-in loaded in this process, as the host loads it, in a folder of its own.</summary>
+/// <summary>The plug-in loaded in this process, as the host loads it, in a folder of its own; one for every test class of the collection.</summary>
+[CollectionDefinition("in-process game")]
+public sealed class InProcessGameCollection : ICollectionFixture<InProcessGame>
+{
+}
+
 public sealed class InProcessGame
 {
     public InProcessGame()
@@ -24,12 +29,14 @@ public sealed class InProcessGame
         Player.m_customData.Clear();
         Player.SetGuardianPower("");
         KillTracker.Bind(Player);
+        foreach (BossPower power in PowerDefinitions.All) KillTracker.ResetKills(Player, power);
         return Player;
     }
 }
 
 /// <summary>The rules the jobs rest on: level walk, cumulative requirements, attunements, kill records.</summary>
-public class RuleTests : IClassFixture<InProcessGame>
+[Collection("in-process game")]
+public class RuleTests
 {
     private readonly InProcessGame game;
 
