@@ -24,4 +24,20 @@ public class StartTests
         Assert.Contains("Unknown boss 'Nobody'. Use one of: Eikthyr, TheElder, Bonemass, Moder, Yagluth, Queen, Fader, all.", output);
         Assert.EndsWith("Bye.\n", output);
     }
+
+    [Fact]
+    public void LegacyLevelsFileIsTakenOverAtStart()
+    {
+        string folder = Host.NewFolder();
+        string config = Path.Combine(folder, "BepInEx", "config", "ProgressivePowers");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, "ProgressivePowers.Levels.yaml"), "Eikthyr:\n  1: { TheElder: 4 }\n");
+
+        string output = Host.Run(folder, new[] { "hover GP_Eikthyr" });
+
+        Assert.Contains("Renamed ProgressivePowers.Levels.yaml to Levels.yaml.", output);
+        Assert.False(File.Exists(Path.Combine(config, "ProgressivePowers.Levels.yaml")));
+        Assert.Equal("Eikthyr:\n  1: { TheElder: 4 }\n", File.ReadAllText(Path.Combine(config, "Levels.yaml")));
+        Assert.Contains("(needs The Elder x4)", output);
+    }
 }
