@@ -95,7 +95,8 @@ public class ZRpc
     public void Register<T1, T2, T3>(string name, Action<ZRpc, T1, T2, T3> f) =>
         RegisterRaw(name, (rpc, a) => f(rpc, (T1)a[0], (T2)a[1], (T3)a[2]));
 
-    public void Invoke(string method, params object[] parameters) => socket.Send(Package.Pack(method, parameters));
+    public void Invoke(string method, params object[] parameters) =>
+        socket.Send(Package.Pack(new object[] { method }.Concat(parameters).ToArray()));
 
     internal void Dispatch(byte[] data)
     {

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace ProgressivePowers.Tests;
@@ -51,4 +55,54 @@ internal static class Host
 
     internal static string Config(string folder, params string[] path) =>
         File.ReadAllText(Path.Combine(folder, "BepInEx", "config", Path.Combine(path)));
+}
+
+/// <summary>A host process that keeps running: lines are sent one at a time and its output waited for.</summary>
+internal sealed class Peer : IDisposable
+{
+    private readonly Process process;
+    private readonly StringBuilder output = new StringBuilder();
+
+    internal Peer(string folder, params string[] args)
+    {
+        process = Host.Start(folder, args);
+        process.OutputDataReceived += (s, e) =>
+        {
+            lock (output) output.AppendLine(e.Data);
+        };
+        process.BeginOutputReadLine();
+    }
+
+    internal static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    internal void Send(string line) => process.StandardInput.WriteLine(line);
+
+    /// <summary>Waits until the output holds the text, and returns all of it.</summary>
+    internal string WaitFor(string text)
+    {
+        for (int waited = 0; waited < 30000; waited += 50)
+        {
+            lock (output)
+            {
+                if (output.ToString().Contains(text)) return output.ToString();
+            }
+            Thread.Sleep(50);
+        }
+        lock (output) Assert.Fail($"'{text}' did not show in:\n{output}");
+        return null;
+    }
+
+    public void Dispose()
+    {
+        process.StandardInput.Close();
+        if (!process.WaitForExit(10000)) process.Kill();
+        process.Dispose();
+    }
 }
