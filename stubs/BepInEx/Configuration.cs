@@ -191,7 +191,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public IEnumerable<ConfigEntryBase> Entries => entries;
 
@@ -202,9 +201,6 @@ namespace BepInEx.Configuration
             if (File.Exists(configPath)) Read();
             else if (saveOnInit) Save();
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(section, key, defaultValue, new ConfigDescription(description));
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -265,7 +261,6 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             Read();
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         private void Read()
@@ -302,7 +297,6 @@ namespace BepInEx.Configuration
                 case null: return "";
                 case bool b: return b ? "true" : "false";
                 case float f: return f.ToString("R", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case int i: return i.ToString(CultureInfo.InvariantCulture);
                 case string s: return Escape(s);
                 case Enum e: return e.ToString();
@@ -314,7 +308,6 @@ namespace BepInEx.Configuration
         {
             if (type == typeof(bool)) return bool.Parse(text);
             if (type == typeof(float)) return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (type == typeof(double)) return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
             if (type == typeof(int)) return int.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
             if (type == typeof(string)) return Unescape(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);

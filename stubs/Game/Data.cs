@@ -94,8 +94,6 @@ public class StatusEffect : ScriptableObject
         return minutes > 0 || alwaysShowMinutes ? $"{minutes}m {seconds}s" : $"{seconds}s";
     }
 
-    public float GetRemaningTime() => m_ttl > 0f ? m_ttl - m_time : 0f;
-
     internal StatusEffect Clone() => (StatusEffect)MemberwiseClone();
 }
 

@@ -12,7 +12,6 @@ public class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public Action<string[]> Action;
-        public Func<List<string>> Options;
     }
 
     internal static readonly SortedDictionary<string, ConsoleCommand> commands =
@@ -21,8 +20,8 @@ public class Terminal : MonoBehaviour
     internal static Terminal Current => Console.instance;
 
     /// <summary>Registers a command; args are the words after its name, split at each space.</summary>
-    public static void AddCommand(string name, string help, Action<string[]> action, Func<List<string>> options = null) =>
-        commands[name] = new ConsoleCommand { Command = name, Description = help, Action = action, Options = options };
+    public static void AddCommand(string name, string help, Action<string[]> action) =>
+        commands[name] = new ConsoleCommand { Command = name, Description = help, Action = action };
 
     public void AddString(string text) => GameSession.Print(text);
 

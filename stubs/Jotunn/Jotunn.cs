@@ -48,9 +48,7 @@ namespace Jotunn.Entities
     {
         public abstract string Name { get; }
         public abstract string Help { get; }
-        public virtual bool IsCheat => false;
         public virtual bool IsNetwork => false;
-        public virtual bool IsSecret => false;
 
         public abstract void Run(string[] args, Terminal context);
 
@@ -73,7 +71,7 @@ namespace Jotunn.Managers
         public static CommandManager Instance { get; } = new CommandManager();
 
         public void AddConsoleCommand(ConsoleCommand cmd) =>
-            Terminal.AddCommand(cmd.Name, cmd.Help, args => cmd.Run(args, Terminal.Current), cmd.CommandOptionList);
+            Terminal.AddCommand(cmd.Name, cmd.Help, args => cmd.Run(args, Terminal.Current));
     }
 
     public static class PrefabManager

@@ -12,7 +12,6 @@ namespace UnityEngine
 {
     public class Behaviour : Component
     {
-        public bool enabled = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -56,8 +55,6 @@ namespace UnityEngine
             invocations.Add(new Invocation { Method = methodName, At = Time.time + time, Repeat = repeatRate });
 
         public void CancelInvoke(string methodName) => invocations.RemoveAll(i => i.Method == methodName);
-
-        public void CancelInvoke() => invocations.Clear();
 
         public bool IsInvoking(string methodName) => invocations.Any(i => i.Method == methodName);
 

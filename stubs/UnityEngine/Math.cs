@@ -88,7 +88,6 @@ namespace UnityEngine
         public Bounds(Vector3 min, Vector3 max) { this.min = min; this.max = max; }
 
         public Vector3 size => max - min;
-        public Vector3 center => new Vector3((min.x + max.x) / 2f, (min.y + max.y) / 2f, (min.z + max.z) / 2f);
 
         public void Encapsulate(Vector3 point)
         {
@@ -100,7 +99,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Abs(float f) => Math.Abs(f);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);

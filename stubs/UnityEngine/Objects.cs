@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -33,8 +32,6 @@ namespace UnityEngine
             int index = owner.components.IndexOf(component);
             return (T)(Object)clone.components[index];
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         /// <summary>Destroys a GameObject with its children, or one component; OnDestroy runs on each behaviour.</summary>
         public static void Destroy(Object obj)
@@ -96,18 +93,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
 
-        public T GetComponentInChildren<T>() where T : class
-        {
-            T own = GetComponent<T>();
-            if (own != null) return own;
-            foreach (Transform child in transform.children)
-            {
-                T found = child.gameObject.GetComponentInChildren<T>();
-                if (found != null) return found;
-            }
-            return null;
-        }
-
         internal GameObject Clone()
         {
             GameObject copy = new GameObject(name + "(Clone)") { layer = layer, activeSelf = activeSelf };
@@ -147,7 +132,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        internal readonly List<Transform> children = new List<Transform>();
+        internal List<Transform> children = new List<Transform>();
         private Transform parentTransform;
 
         public Vector3 position;
@@ -189,8 +174,7 @@ namespace UnityEngine
         {
             Transform copy = (Transform)base.CopyFor(owner);
             // The copy starts without parent or children; Clone puts the children's copies under it.
-            typeof(Transform).GetField(nameof(children), BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(copy, new List<Transform>());
+            copy.children = new List<Transform>();
             copy.parentTransform = null;
             return copy;
         }
