@@ -90,11 +90,7 @@ public class Player : Humanoid
     public string GetGuardianPowerName() => m_guardianPower;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetGuardianPower(string name)
-    {
-        m_guardianPower = name ?? "";
-        m_guardianSE = string.IsNullOrEmpty(name) ? null : ObjectDB.instance.GetStatusEffect(name.GetStableHashCode());
-    }
+    public void SetGuardianPower(string name) => SetPowerQuietly(name);
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
     {
@@ -190,9 +186,10 @@ public class Player : Humanoid
         }
     }
 
+    /// <summary>Sets the power without the patched SetGuardianPower, as loading a character does.</summary>
     private void SetPowerQuietly(string name)
     {
-        m_guardianPower = name;
+        m_guardianPower = name ?? "";
         m_guardianSE = string.IsNullOrEmpty(name) ? null : ObjectDB.instance.GetStatusEffect(name.GetStableHashCode());
     }
 }

@@ -222,7 +222,7 @@ public class ZNet : MonoBehaviour
         instance = net;
         TcpClient client = new TcpClient();
         client.Connect(host, port);
-        net.AddPeer(new ZSocket(client) { hostName = host });
+        net.AddPeer(new ZSocket(client));
         net.peers[0].m_rpc.Invoke("PeerInfo", uid, playerName, platformId);
         return net;
     }
