@@ -338,7 +338,7 @@ namespace ProgressivePowers
             return sb.ToString();
         }
 
-        private static Dictionary<string, Dictionary<int, Dictionary<string, int>>> table = new();
+        private static Dictionary<string, Dictionary<int, Dictionary<string, int>>> table = BuildDefaultTable();
         private static bool warnedOverrideNeedsCheats;
     }
 }

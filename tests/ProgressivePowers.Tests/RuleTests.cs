@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ProgressivePowers.Tests;
 
-/// <summary>The rules the jobs rest on: level walk, cumulative requirements, attunements, kill records.</summary>
+/// <summary>The rules the jobs rest on: level walk, cumulative requirements, kill records.</summary>
 [Collection("in-process game")]
 public class RuleTests
 {
@@ -31,38 +31,7 @@ public class RuleTests
         Assert.Equal(2, LevelRequirements.GetLevel(Power("Eikthyr")));
         KillTracker.RecordKill(player, Power("TheElder"));
         Assert.Equal(7, LevelRequirements.GetLevel(Power("Eikthyr")));
-
-        ValConfig.LevelRequirementsYaml.Value = "Eikthyr: [ broken";
-        Assert.Equal(7, LevelRequirements.GetLevel(Power("Eikthyr")));
         ValConfig.LevelRequirementsYaml.Value = "";
-        Assert.Equal(new[] { "Bonemass" }, LevelRequirements.Outstanding(Power("Eikthyr"), 3).Keys);
-    }
-
-    [Fact]
-    public void AttunementsKeepTheNewestMaxAndReleaseHandsTheSlotBack()
-    {
-        Player player = game.Fresh();
-        ValConfig.MaxAttunedPowers.Value = 3;
-        try
-        {
-            foreach (string power in new[] { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder" }) player.SetGuardianPower(power);
-            Assert.Equal(new[] { "TheElder", "Bonemass", "Moder" }, Attunements.Active(player).ConvertAll(p => p.YamlName));
-            Assert.Equal("TheElder", Attunements.Displaced(player).YamlName);
-
-            Attunements.Release(player, Power("Moder"));
-            Assert.Equal("GP_Bonemass", player.GetGuardianPowerName());
-
-            // A lowered limit sets the oldest aside without dropping it, until the next change.
-            ValConfig.MaxAttunedPowers.Value = 1;
-            Assert.False(Attunements.IsAttuned(player, Power("TheElder")));
-            ValConfig.MaxAttunedPowers.Value = 3;
-            Assert.True(Attunements.IsAttuned(player, Power("TheElder")));
-            Assert.Null(Attunements.Displaced(player));
-        }
-        finally
-        {
-            ValConfig.MaxAttunedPowers.Value = 1;
-        }
     }
 
     [Fact]

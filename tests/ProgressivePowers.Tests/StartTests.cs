@@ -40,4 +40,18 @@ public class StartTests
         Assert.Equal("Eikthyr:\n  1: { TheElder: 4 }\n", File.ReadAllText(Path.Combine(config, "Levels.yaml")));
         Assert.Contains("(needs The Elder x4)", output);
     }
+
+    [Fact]
+    public void BrokenLevelsFileAtStartKeepsTheDefaults()
+    {
+        string folder = Host.NewFolder();
+        string config = Path.Combine(folder, "BepInEx", "config", "ProgressivePowers");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, "Levels.yaml"), "Eikthyr:\n  1: { Eikthyr: [oops\n");
+
+        string output = Host.Run(folder, new[] { "hover GP_Eikthyr" });
+
+        Assert.Contains("[Error:ProgressivePowers] Levels.yaml is not valid YAML", output);
+        Assert.Contains("Mastery level 0/7</color>\n\n<color=#808080>Run stamina cost -30%  (needs Eikthyr x1)</color>", output);
+    }
 }
