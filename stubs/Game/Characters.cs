@@ -25,29 +25,16 @@ public class Character : MonoBehaviour
 
     public SEMan GetSEMan() => m_seman;
 
-    /// <summary>The character dies: a boss sets its defeat key, which the killer's character also gets; then it is gone.</summary>
+    /// <summary>The character dies and is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
-        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey))
-        {
-            ZoneSystem.GlobalKeys.Add(m_defeatSetGlobalKey);
-            // The key reaches the character as a message does: on the next frame.
-            string key = m_defeatSetGlobalKey;
-            Player killer = Player.m_localPlayer;
-            Engine.RunOnMainThread(() => killer?.AddUniqueKey(key));
-        }
         Destroy(gameObject);
     }
 }
 
 public class Humanoid : Character
 {
-}
-
-public class ZoneSystem
-{
-    public static readonly HashSet<string> GlobalKeys = new HashSet<string>();
 }
 
 public class Player : Humanoid

@@ -10,7 +10,7 @@ public class GameplayTests
     public void BossKillCountsOnlyWithinCreditRange()
     {
         string folder = Host.NewFolder();
-        string output = Host.Run(folder, new[] { "kill Eikthyr", "kill Eikthyr 500", "quit" });
+        string output = Host.Run(folder, new[] { "kill Eikthyr 500", "wait 3", "kill Eikthyr", "quit" });
 
         Assert.Contains("Recorded Eikthyr kill #1.", output);
         Assert.DoesNotContain("kill #2", output);
@@ -24,11 +24,12 @@ public class GameplayTests
         Directory.CreateDirectory(Path.Combine(folder, "characters"));
         File.WriteAllLines(Path.Combine(folder, "characters", "Ann.txt"), new[] { "unique defeated_eikthyr", "unique defeated_gdking" });
 
-        string first = Host.Run(folder, new[] { "quit" }, "--name", "Ann");
+        string first = Host.Run(folder, new[] { "kill Eikthyr", "quit" }, "--name", "Ann");
         string second = Host.Run(folder, new[] { "pp_givekills Eikthyr" }, "--name", "Ann");
 
         Assert.Contains("seeded from defeated_* keys: Eikthyr:1,TheElder:1", first);
-        Assert.Contains("Ann now has Eikthyr x2.", second);
+        Assert.Contains("Recorded Eikthyr kill #2.", first);
+        Assert.Contains("Ann now has Eikthyr x3.", second);
     }
 
     [Fact]

@@ -39,13 +39,13 @@ public class MultiplayerTests
         host.WaitFor("Bob joined.");
         bob.WaitFor("Connected to the server.");
 
-        host.Send("kill Eikthyr");
-        bob.WaitFor("Recorded Eikthyr kill #1.");
-        host.Send("kill Eikthyr 500");
+        bob.Send("kill Eikthyr");
+        host.WaitFor("Recorded Eikthyr kill #1.");
+        bob.Send("kill Eikthyr 500");
         host.Send("pp_givekills TheElder 1 Bob");
         string seen = bob.WaitFor("Boss kills granted: The Elder x1");
 
-        Assert.Contains("Recorded Eikthyr kill #1.", host.WaitFor("Bob now has TheElder x1."));
+        Assert.Contains("Recorded Eikthyr kill #1.", seen);
         Assert.DoesNotContain("kill #2", seen);
     }
 
