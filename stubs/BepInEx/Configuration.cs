@@ -1,6 +1,6 @@
 // Stand-in for BepInEx.Configuration: a settings file of sections and "Key = value" lines, each
 // entry written with its description, type, default and acceptable values. Bind takes the value
-// saved in the file, else the default; Reload reads the file back.
+// saved in the file, else the default; Reload reads the file back, except values a server holds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -102,6 +102,9 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
+
+        /// <summary>Set on a client once the server sent this entry's value; reading the file then leaves it be.</summary>
+        internal bool HeldByServer;
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue,
             ConfigDescription description)
@@ -281,8 +284,8 @@ namespace BepInEx.Configuration
                 ConfigDefinition definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                 string value = line.Substring(eq + 1).Trim();
                 ConfigEntryBase entry = entries.FirstOrDefault(e => e.Definition.Equals(definition));
-                if (entry != null) entry.SetSerializedValue(value);
-                else orphans[definition] = value;
+                if (entry == null) orphans[definition] = value;
+                else if (!entry.HeldByServer) entry.SetSerializedValue(value);
             }
         }
     }

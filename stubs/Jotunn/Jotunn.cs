@@ -90,7 +90,7 @@ namespace Jotunn.Managers
 
     /// <summary>
     /// Sends the server's admin-only settings to each client when it joins and whenever one
-    /// changes; the client sets them and raises OnConfigurationSynchronized.
+    /// changes; the client sets them, keeps them over its own file, and raises OnConfigurationSynchronized.
     /// </summary>
     public static class SynchronizationManager
     {
@@ -148,6 +148,7 @@ namespace Jotunn.Managers
                 bool saving = config.SaveOnConfigSet;
                 config.SaveOnConfigSet = false;
                 entry.SetSerializedValue((string)args[i + 3]);
+                entry.HeldByServer = true;
                 config.SaveOnConfigSet = saving;
                 e.UpdatedPluginGUIDs.Add(plugin.Info.GUID);
             }

@@ -50,9 +50,10 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void ServerYamlReachesClientsAndAClientsOwnEditIsRefused()
+    public void ServerSettingsReachClientsAndAClientsOwnEditIsRefused()
     {
         string hostFolder = Host.NewFolder(), bobFolder = Host.NewFolder();
+        Host.Settings(hostFolder, "[General]", "Max Attuned Powers = 3");
         int port = Peer.FreePort();
         using Peer host = new Peer(hostFolder, "--name", "Host", "--listen", port.ToString());
         host.WaitFor("hosts a world");
@@ -70,5 +71,11 @@ public class MultiplayerTests
         bob.Send("hover GP_Eikthyr");
         bob.Send("pp_givekills");
         Assert.DoesNotContain("The Elder x2", bob.WaitFor("Usage: pp_givekills"));
+
+        // A client's own .cfg edit keeps the server's admin-only settings.
+        string cfg = Path.Combine(bobFolder, "BepInEx", "config", "BralaDex.ProgressivePowers.cfg");
+        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Power Display Mode = Compact", "Power Display Mode = Icons"));
+        foreach (string line in new[] { "wait 3", "use GP_Eikthyr", "wait 1.5", "hover GP_Eikthyr" }) bob.Send(line);
+        bob.WaitFor("Attuned\n[<color=yellow><b>E</b></color>] Release");
     }
 }
