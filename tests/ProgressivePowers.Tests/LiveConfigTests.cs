@@ -159,7 +159,7 @@ public class LiveConfigTests
         Assert.False(into[1].Enabled);
         Assert.Equal("Frost damage: Very resistant", into[2].Describe());
         Assert.Equal("Bows skill +5", into[3].Describe());
-        Assert.Equal("Heals -1 health every 10 seconds", into[4].Describe());
+        Assert.Equal("Health -1 every 10 seconds", into[4].Describe());
         Assert.Contains("here: MovementSpeed needs a number, got '0,5'. Ignored.", warned);
         Assert.Contains("here: ColdResistance needs true or false, got 'maybe'. Ignored.", warned);
         Assert.Contains("here: Resistance needs a table like { Fire: Resistant }, got 'Resistant'. Ignored.", warned);
