@@ -21,6 +21,7 @@ namespace ProgressivePowers
             new Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>>();
 
         private static SyncedConfigFile file;
+        private static EventHandler yamlChanged;
 
         internal static bool Enabled => ValConfig.EnableAdvancedPowers != null && ValConfig.EnableAdvancedPowers.Value;
 
@@ -38,17 +39,19 @@ namespace ProgressivePowers
             }
 
             // Changes go through the debouncer, so a burst of edits causes one reparse and refresh.
-            ValConfig.AdvancedPowersYaml.SettingChanged += (s, e) => ConfigChangeDebouncer.Schedule("AdvancedPowers", () =>
+            yamlChanged = (s, e) => ConfigChangeDebouncer.Schedule("AdvancedPowers", () =>
             {
                 ReloadFromConfig();
                 LevelRequirements.QueueCoverageReport();
                 ValConfig.MarkChanged();
                 PassivePowerManager.Refresh(true);
             });
+            ValConfig.AdvancedPowersYaml.SettingChanged += yamlChanged;
         }
 
         internal static void Shutdown()
         {
+            ValConfig.AdvancedPowersYaml.SettingChanged -= yamlChanged;
             file?.Shutdown();
             file = null;
         }

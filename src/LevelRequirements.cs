@@ -18,6 +18,7 @@ namespace ProgressivePowers
         private const string FileName      = "Levels.yaml";
         private const string LegacyFileName = "ProgressivePowers.Levels.yaml";
         private static SyncedConfigFile? file;
+        private static EventHandler? overrideChanged, yamlChanged, advancedToggled;
 
         internal static void Initialize()
         {
@@ -39,23 +40,29 @@ namespace ProgressivePowers
             }
 
             // Re-arms the one-time cheats warning so a new override value can warn again.
-            ValConfig.DebugLevelOverride.SettingChanged += (s, e) => warnedOverrideNeedsCheats = false;
+            overrideChanged = (s, e) => warnedOverrideNeedsCheats = false;
+            ValConfig.DebugLevelOverride.SettingChanged += overrideChanged;
             // Edits are debounced under one key, so a burst of changes costs a single reparse. The
             // reparse comes before the generation bump and the forced refresh so that levels are
             // recomputed from the new table.
-            ValConfig.LevelRequirementsYaml.SettingChanged += (s, e) => ConfigChangeDebouncer.Schedule($"LevelRequirements", () => {
+            yamlChanged = (s, e) => ConfigChangeDebouncer.Schedule($"LevelRequirements", () => {
                 ReloadFromConfig();
                 QueueCoverageReport();
                 ValConfig.MarkChanged();
                 PassivePowerManager.Refresh(true);
             });
+            ValConfig.LevelRequirementsYaml.SettingChanged += yamlChanged;
             // The coverage report depends on each power's max level, which this setting changes,
             // so the report is queued again.
-            ValConfig.EnableAdvancedPowers.SettingChanged += (s, e) => QueueCoverageReport();
+            advancedToggled = (s, e) => QueueCoverageReport();
+            ValConfig.EnableAdvancedPowers.SettingChanged += advancedToggled;
         }
 
         internal static void Shutdown()
         {
+            ValConfig.DebugLevelOverride.SettingChanged -= overrideChanged;
+            ValConfig.LevelRequirementsYaml.SettingChanged -= yamlChanged;
+            ValConfig.EnableAdvancedPowers.SettingChanged -= advancedToggled;
             file?.Shutdown();
             file = null;
         }

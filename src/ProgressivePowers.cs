@@ -32,6 +32,7 @@ internal class ProgressivePowers : BaseUnityPlugin
     const float RefreshInterval = 2f;
 
     Harmony? harmony;
+    System.EventHandler<ConfigurationSynchronizationEventArgs>? onConfigurationSynchronized;
 
     public void Awake()
     {
@@ -47,11 +48,12 @@ internal class ProgressivePowers : BaseUnityPlugin
 
         // After the server pushes config, cached derived values are marked stale and passive
         // effects rebuilt, so levels follow the synced settings.
-        SynchronizationManager.OnConfigurationSynchronized += (_, args) =>
+        onConfigurationSynchronized = (_, args) =>
         {
             ValConfig.MarkChanged();
             PassivePowerManager.Refresh(true);
         };
+        SynchronizationManager.OnConfigurationSynchronized += onConfigurationSynchronized;
 
         CommandManager.Instance.AddConsoleCommand(new KillCommands.GiveCommand());
         CommandManager.Instance.AddConsoleCommand(new KillCommands.ResetCommand());
@@ -80,6 +82,8 @@ internal class ProgressivePowers : BaseUnityPlugin
         CancelInvoke(nameof(SafetyNetTick));
 
         PrefabManager.OnVanillaPrefabsAvailable -= PassivePowerManager.BuildPassiveEffects;
+        SynchronizationManager.OnConfigurationSynchronized -= onConfigurationSynchronized;
+        ValConfig.StopWatchingConfigFile();
 
         AdvancedPowers.Shutdown();
         LevelRequirements.Shutdown();

@@ -74,6 +74,12 @@ namespace ProgressivePowers
             fileWatcher.OnConfigFileReloaded += () => Logger.LogDebug("Reloaded the config file from disk.");
         }
 
+        public static void StopWatchingConfigFile()
+        {
+            fileWatcher?.Dispose();
+            fileWatcher = null;
+        }
+
         public static void PushSyncedValues()
         {
             // Only a running server pushes values. Clients and the main menu return without

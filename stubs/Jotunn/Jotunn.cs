@@ -205,7 +205,7 @@ namespace Jotunn.Utils
         private readonly ConfigFile config;
         private readonly long delayMs;
         private readonly FileSystemWatcher watcher;
-        private bool pending;
+        private bool pending, disposed;
 
         public event Action OnConfigFileReloaded;
 
@@ -224,6 +224,13 @@ namespace Jotunn.Utils
             watcher.Renamed += (s, e) => changed(s, e);
         }
 
+        /// <summary>Stops watching; a reload already waiting out its delay is dropped.</summary>
+        public void Dispose()
+        {
+            watcher.Dispose();
+            disposed = true;
+        }
+
         private void Changed()
         {
             if (pending) return;
@@ -236,7 +243,7 @@ namespace Jotunn.Utils
             float at = Time.realtimeSinceStartup + delayMs / 1000f;
             while (Time.realtimeSinceStartup < at) yield return null;
             pending = false;
-            if (!File.Exists(config.ConfigFilePath)) yield break;
+            if (disposed || !File.Exists(config.ConfigFilePath)) yield break;
 
             bool saving = config.SaveOnConfigSet;
             config.SaveOnConfigSet = false;
