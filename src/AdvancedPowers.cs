@@ -17,8 +17,8 @@ namespace ProgressivePowers
         internal const string ToggleName = "Enable Advanced Power Config";
 
         // Replaced wholesale, never edited. Keyed by YamlName.
-        private static Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>> table =
-            new Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>>();
+        private static Dictionary<string, Dictionary<int, List<PassiveEffect>>> table =
+            new Dictionary<string, Dictionary<int, List<PassiveEffect>>>();
 
         private static SyncedConfigFile file;
         private static EventHandler yamlChanged;
@@ -61,7 +61,7 @@ namespace ProgressivePowers
         /// level then gets NoEffects. False means the caller should use the built-in features
         /// instead.
         /// </summary>
-        internal static bool TryGetEffects(BossPower power, int level, out System.Collections.Generic.IReadOnlyList<PassiveEffect> effects)
+        internal static bool TryGetEffects(BossPower power, int level, out IReadOnlyList<PassiveEffect> effects)
         {
             effects = PowerDefinitions.NoEffects;
             if (!Enabled || !table.TryGetValue(power.YamlName, out var levels))
@@ -100,7 +100,7 @@ namespace ProgressivePowers
             // features.
             if (string.IsNullOrWhiteSpace(doc))
             {
-                table = new Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>>();
+                table = new Dictionary<string, Dictionary<int, List<PassiveEffect>>>();
                 return;
             }
             var parsed = Parse(doc);
@@ -112,7 +112,7 @@ namespace ProgressivePowers
             }
         }
 
-        private static Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>> Parse(string text)
+        private static Dictionary<string, Dictionary<int, List<PassiveEffect>>> Parse(string text)
         {
             Dictionary<string, Dictionary<string, object>> raw;
             try
@@ -129,10 +129,10 @@ namespace ProgressivePowers
             if (raw == null)
             {
                 Logger.LogWarning($"{FileName} is empty; the built-in features stay in use.");
-                return new Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>>();
+                return new Dictionary<string, Dictionary<int, List<PassiveEffect>>>();
             }
 
-            var parsed = new Dictionary<string, Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>>();
+            var parsed = new Dictionary<string, Dictionary<int, List<PassiveEffect>>>();
             foreach (var power in raw)
             {
                 if (PowerDefinitions.ByYamlName(power.Key) == null)
@@ -140,18 +140,18 @@ namespace ProgressivePowers
                     Logger.LogWarning($"{FileName}: unknown power '{power.Key}', ignored.");
                     continue;
                 }
-                var levels = new Dictionary<int, System.Collections.Generic.List<Modules.PassiveEffect>>();
+                var levels = new Dictionary<int, List<PassiveEffect>>();
                 foreach (var entry in power.Value ?? new Dictionary<string, object>())
                 {
                     // Level keys must be whole numbers from 1 to 100. Anything else is skipped
                     // with a warning, and the other levels of the power are still read.
-                    if (!int.TryParse(entry.Key, out int level) || level < 1 || level > 100)
+                    if (!int.TryParse(entry.Key, out int level) || level < 1 || level > BossPower.LevelLimit)
                     {
-                        Logger.LogWarning($"{FileName}: {power.Key} has level '{entry.Key}', expected 1-{100}. Ignored.");
+                        Logger.LogWarning($"{FileName}: {power.Key} has level '{entry.Key}', expected 1-{BossPower.LevelLimit}. Ignored.");
                         continue;
                     }
                     string where = $"{FileName}: {power.Key} level {level}";
-                    var effects = new System.Collections.Generic.List<Modules.PassiveEffect>();
+                    var effects = new List<PassiveEffect>();
                     // YamlDotNet reads a nested mapping under an object-typed value as
                     // Dictionary<object, object>, so effect names arrive as object keys.
                     if (entry.Value is Dictionary<object, object> kinds)
@@ -159,7 +159,7 @@ namespace ProgressivePowers
                         foreach (var kind in kinds)
                         {
                             string name = kind.Key?.ToString();
-                            var feature = Modules.EffectCatalog.Find(name);
+                            var feature = EffectCatalog.Find(name);
                             if (feature == null)
                             {
                                 Logger.LogWarning($"{where}: unknown effect '{name}', ignored. The header of the file lists every effect.");
@@ -188,7 +188,7 @@ namespace ProgressivePowers
                 }
                 else if (levels.Count < span)
                 {
-                    var missing = new System.Collections.Generic.List<string>();
+                    var missing = new List<string>();
                     for (int i = 1; i <= span; i++)
                     {
                         if (!levels.ContainsKey(i))
@@ -214,7 +214,7 @@ namespace ProgressivePowers
 
         private static string BuildDefaultYaml()
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("# Progressive Powers - advanced power definitions.");
             sb.AppendLine("#");
             sb.AppendLine("# Only used while 'Enable Advanced Power Config' is true in the mod's .cfg. It then replaces");
@@ -226,7 +226,7 @@ namespace ProgressivePowers
             sb.AppendLine("# with nothing under it unlocks nothing new. A number of 0, a resistance of Normal or a");
             sb.AppendLine("# toggle of false switches that entry off.");
             sb.AppendLine("#");
-            sb.AppendLine("# A power has as many levels as the highest one listed for it, from 1 up to " + 100 + ",");
+            sb.AppendLine("# A power has as many levels as the highest one listed for it, from 1 up to " + BossPower.LevelLimit + ",");
             sb.AppendLine("# so add levels to lengthen a power or remove them to shorten it. Give every level");
             sb.AppendLine("# past 7 its kill requirements in Levels.yaml too, or it unlocks for free.");
             sb.AppendLine("#");
@@ -234,16 +234,16 @@ namespace ProgressivePowers
             sb.AppendLine("#");
             sb.AppendLine("# Numbers are fractions of the base value unless marked (units): -0.3 is 30% less,");
             sb.AppendLine("# 0.3 is 30% more.");
-            foreach (var feature in Modules.EffectCatalog.Numbers)
+            foreach (var feature in EffectCatalog.Numbers)
                 sb.AppendLine($"#   {feature.Key,-20}{feature.Doc}");
             sb.AppendLine("#");
             sb.AppendLine("# Toggles are true or false.");
-            foreach (var feature in Modules.EffectCatalog.Toggles)
+            foreach (var feature in EffectCatalog.Toggles)
                 sb.AppendLine($"#   {feature.Key,-20}{feature.Doc}");
             sb.AppendLine("#");
             sb.AppendLine("# Tables take one row per line, or several rows in braces, as in");
             sb.AppendLine("# Resistance: { Fire: Resistant, Frost: Resistant }.");
-            foreach (var feature in Modules.EffectCatalog.Tables)
+            foreach (var feature in EffectCatalog.Tables)
             {
                 // Rows shorter than 48 characters are padded to 48, so the descriptions line up in
                 // one column.
@@ -261,7 +261,7 @@ namespace ProgressivePowers
             }
             sb.AppendLine("#");
             sb.AppendLine("# Damage types, for Resistance and DamageDealt:");
-            AppendWrapped(sb, Modules.EffectCatalog.DamageTargets.Select(t => t.Name));
+            AppendWrapped(sb, EffectCatalog.DamageTargets.Select(t => t.Name));
             sb.AppendLine("#   Melee is blunt, slash and pierce; Elemental is fire, frost, lightning, poison and");
             sb.AppendLine("#   spirit; All is every type. Pure (typeless damage) is for DamageDealt only.");
             sb.AppendLine("# Resistance modifiers:");
@@ -293,9 +293,9 @@ namespace ProgressivePowers
         }
 
         // comma-separated on commented lines, wrapped before a line passes 92 columns
-        private static void AppendWrapped(System.Text.StringBuilder sb, IEnumerable<string> names)
+        private static void AppendWrapped(StringBuilder sb, IEnumerable<string> names)
         {
-            var row = new System.Text.StringBuilder("#   ");
+            var row = new StringBuilder("#   ");
             foreach (string name in names)
             {
                 // The separator is added only after the "#   " prefix already holds a name.
