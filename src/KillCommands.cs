@@ -39,7 +39,7 @@ namespace ProgressivePowers
             // Without the mod on the server none of the request RPCs are registered there, so
             // nothing could check admin rights; this stops before sending a request that would go
             // unanswered.
-            if (!ModCompatibility.IsModuleOnServer("BralaDex.ProgressivePowers"))
+            if (!ModCompatibility.IsModuleOnServer(ProgressivePowers.PluginGUID))
             {
                 Print("The server is not running ProgressivePowers, so it cannot check that you are "
                     + "an admin. This command needs the mod on the server.");

@@ -40,7 +40,7 @@ namespace ProgressivePowers
                 args = args.Where(a => a.Length > 0).ToArray();
                 if (args.Length == 0)
                 {
-                    Print("Usage: pp_givekills " + Help);
+                    Print("Usage: " + CommandName + " " + Help);
                     return;
                 }
 
@@ -79,7 +79,7 @@ namespace ProgressivePowers
                 }
                 // Without the mod on the server, nothing there handles the request RPC, so it
                 // would go unanswered.
-                if (!ModCompatibility.IsModuleOnServer("BralaDex.ProgressivePowers"))
+                if (!ModCompatibility.IsModuleOnServer(ProgressivePowers.PluginGUID))
                 {
                     Print("The server is not running ProgressivePowers, so it cannot check that you are an admin. Giving kills needs the mod on the server.");
                     return;

@@ -119,7 +119,7 @@ namespace ProgressivePowers
 
             DebugLevelOverride = Config.Bind("Client config", "Debug Level Override", -1, new ConfigDescription(
                 "Forces every power to this mastery level regardless of kills, for testing, or to its highest level if it has fewer. -1 disables the override. Treated as a cheat: only honored after 'devcommands' is enabled in the console, on a world you host.",
-                new AcceptableValueRange<int>(-1, 100), new ConfigurationManagerAttributes { IsAdvanced = true }));
+                new AcceptableValueRange<int>(-1, BossPower.LevelLimit), new ConfigurationManagerAttributes { IsAdvanced = true }));
 
             PowerDisplayMode = Config.Bind("Client config", "Power Display Mode", PowerHud.DisplayMode.Compact, new ConfigDescription(
                 "How the HUD shows your attuned powers. Stacked: every one with the full display - icon, name and mastery level. Mixed: the first 'Full Power Displays' in full, the rest as one line each with a small icon, the name and the mastery level. Compact: the newest in full, the rest as one line each with just a small icon and the mastery level. Icons: all of them as small icons with their mastery level, in place of the usual display. NewestOnly: only the newest."));

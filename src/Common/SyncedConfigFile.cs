@@ -17,7 +17,7 @@ internal sealed class SyncedConfigFile
     private readonly Func<string> defaultContent;
     private FileSystemWatcher watcher;
 
-    internal string FilePath => Path.Combine(Paths.ConfigPath, "ProgressivePowers", FileName);
+    internal string FilePath => Path.Combine(Paths.ConfigPath, ValConfig.cfgFolder, FileName);
 
     internal SyncedConfigFile(string fileName, ConfigEntry<string> entry,
         Func<string> defaultContent, string legacyFileName = null)

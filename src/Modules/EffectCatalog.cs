@@ -877,7 +877,7 @@ internal static class EffectCatalog
             {
                 // An interval of 0 or less is shown as 10 seconds; the interval itself is passed
                 // to AddHealthTick unchanged.
-                float every = interval > 0f ? interval : 10f;
+                float every = interval > 0f ? interval : PassiveBuild.DefaultTickInterval;
                 // MinHealth is a fraction shown as a percent: 0.25 reads as 25. The _above wording
                 // is used only when it is above 0.
                 return Localize(minHealth > 0f ? "$pp_effect_healthtick_above" : "$pp_effect_healthtick")

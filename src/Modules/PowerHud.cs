@@ -49,7 +49,7 @@ namespace ProgressivePowers.Modules
 
         /// <summary>How many powers Mixed mode gives a full display, kept to 1..8.</summary>
         private static int FullDisplays => ValConfig.FullPowerDisplays == null
-            ? DefaultFullDisplays : Mathf.Clamp(ValConfig.FullPowerDisplays.Value, 1, 8);
+            ? DefaultFullDisplays : Mathf.Clamp(ValConfig.FullPowerDisplays.Value, 1, Attunements.MaxSlots);
 
         private static float Spacing => ValConfig.PowerDisplaySpacing == null
             ? DefaultSpacing : Mathf.Max(0f, ValConfig.PowerDisplaySpacing.Value);
