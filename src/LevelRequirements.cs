@@ -45,7 +45,7 @@ namespace ProgressivePowers
             // Edits are debounced under one key, so a burst of changes costs a single reparse. The
             // reparse comes before the generation bump and the forced refresh so that levels are
             // recomputed from the new table.
-            yamlChanged = (s, e) => ConfigChangeDebouncer.Schedule($"LevelRequirements", () => {
+            yamlChanged = (s, e) => ConfigChangeDebouncer.Schedule("LevelRequirements", () => {
                 ReloadFromConfig();
                 QueueCoverageReport();
                 ValConfig.MarkChanged();
@@ -188,7 +188,7 @@ namespace ProgressivePowers
 
         internal static void QueueCoverageReport()
         {
-            ConfigChangeDebouncer.Schedule($"ReportUncoveredLevels", ReportUncoveredLevels);
+            ConfigChangeDebouncer.Schedule("ReportUncoveredLevels", ReportUncoveredLevels);
         }
 
         /// <summary>Cumulative requirement: the highest kill count per boss over every level up to <paramref name="level"/>.</summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using ProgressivePowers.Common;
+using ProgressivePowers.Modules;
 using UnityEngine;
 
 namespace ProgressivePowers.Patches;
@@ -338,14 +339,14 @@ static class PowerTooltipText
 {
     static void Postfix(SE_Stats __instance, ref string __result)
     {
-        BossPower? power = global::ProgressivePowers.Modules.PowerTooltips.Match(__instance.name);
+        BossPower? power = PowerTooltips.Match(__instance.name);
 
         if (power == null)
         {
             return;
         }
 
-        __result = global::ProgressivePowers.Modules.PowerTooltips.Build(power);
+        __result = PowerTooltips.Build(power);
     }
 }
 
@@ -397,7 +398,7 @@ static class CompendiumActiveEffects
             sb.Append("\n\n");
         }
 
-        sb.Append(global::ProgressivePowers.Modules.PowerTooltips.BuildCombined(
+        sb.Append(PowerTooltips.BuildCombined(
             attuned, PassivePowerManager.Levels, PassivePowerManager.MaxLevels));
 
         // Inserted at index 0 so this page stays first, where the game's skipped method would have
@@ -461,7 +462,7 @@ static class BossStoneHoverText
         string name = Localization.instance.Localize("<color=orange>" + __instance.m_guardianPower.m_name + "</color>");
 
         __result = name + "\n" +
-                   global::ProgressivePowers.Modules.PowerTooltips.Build(power) + "\n\n" +
+                   PowerTooltips.Build(power) + "\n\n" +
                    ActionText(Player.m_localPlayer, power);
     }
 
@@ -506,6 +507,6 @@ static class GuardianPowerHudLevel
             return;
         }
 
-        global::ProgressivePowers.Modules.PowerHud.Update(__instance, player);
+        PowerHud.Update(__instance, player);
     }
 }
