@@ -148,7 +148,7 @@ namespace ProgressivePowers
                 if (entry.Value < 0) continue;
                 if (sb.Length > 0) sb.Append(',');
                 // The format is "name:count" pairs joined by commas, for example
-                // "eikthyr:3,elder:1"; a name containing ',' or ':' would not read back.
+                // "Eikthyr:3,TheElder:1"; a name containing ',' or ':' would not read back.
                 sb.Append(entry.Key).Append(':').Append(entry.Value);
             }
             return sb.ToString();

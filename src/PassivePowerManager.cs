@@ -13,11 +13,11 @@ namespace ProgressivePowers
     internal sealed class BossPower
     {
         internal string PowerName;          // vanilla status effect, e.g. "GP_Eikthyr"
-        internal string PassiveName;        // e.g. "PP_EikthyrPassive"
-        internal string BossKey;            // global key, e.g. "defeated_eikthyr" / "killed_eikthyr"
+        internal string PassiveName;        // e.g. "PP_Eikthyr"
+        internal string BossKey;            // global key, e.g. "defeated_eikthyr"
         internal string YamlName;           // Levels.yaml and the mastery user setting key, e.g. "Eikthyr"
         internal string LocKey;             // localization key of the passive
-        internal string ConfigCategory;     // advanced config category, e.g. "Seasonal"
+        internal string ConfigCategory;     // .cfg section, e.g. "Power 1 - Eikthyr"
         internal PowerFeature[] Features;
         internal int PowerHash;
         internal int PassiveHash;
@@ -115,7 +115,7 @@ namespace ProgressivePowers
         }
 
         /// <summary>
-        /// Syncs the daily attunements, recomputes every power's level and status effect, and reapplies effects
+        /// Syncs the attunements, recomputes every power's level and status effect, and reapplies effects
         /// whenever something they depend on changed. Safe to call often; repeated calls do nothing.
         /// </summary>
         internal static void Refresh(bool force = false)
